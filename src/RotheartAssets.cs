@@ -164,9 +164,8 @@ namespace Rotheart
 
             var shape = particles.shape;
             shape.shapeType = ParticleSystemShapeType.Circle;
-            // The 6 m radius matches RotheartAura.Radius, so the visible ring lines up with the
-            // damage range.
-            shape.radius = 6f;
+            // The visible ring lines up with the damage range.
+            shape.radius = RotheartAura.Radius;
             shape.radiusThickness = 1f;
             // Rotating by 90 degrees lays the emission circle flat on the ground.
             shape.rotation = new Vector3(90f, 0f, 0f);

@@ -7,7 +7,7 @@ namespace Rotheart
     {
         public const float Duration = 10f;
         private const float Interval = 2f;
-        private const float Radius = 6f;
+        internal const float Radius = 6f;
         private List<Character> targets;
         /// <summary>
         /// Counts the damage pulses already applied during the current run of the aura.
