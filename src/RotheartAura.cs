@@ -41,8 +41,8 @@ namespace Rotheart
             if (!view || !view.IsValid() || !view.IsOwner()) return;
             // Pulses fall due at 2, 4, 6, 8 and 10 s and are capped at 5. The epsilon makes
             // exactly 10.0 s count. The loop catches up if a single frame skips several pulses.
-            int shouldPulse = Mathf.Min(5, Mathf.FloorToInt((m_time + 0.0001f) / Interval));
-            while (pulses < shouldPulse) {
+            int pulsesDue = Mathf.Min(5, Mathf.FloorToInt((m_time + 0.0001f) / Interval));
+            while (pulses < pulsesDue) {
                 pulses++;
                 Pulse(player);
             }
