@@ -157,8 +157,7 @@ namespace Rotheart
             // children it replaces.
             GameObject hips = new GameObject("attach_Hips");
             hips.transform.SetParent(prefab.transform, false);
-            Transform back = RotheartAssets.Create(hips.transform, fallback).transform;
-            back.localPosition = new Vector3(0.19f, -0.13f, 0.12f);
+            RotheartAssets.Create(hips.transform, fallback).transform.localPosition = new Vector3(0.19f, -0.13f, 0.12f);
             hips.SetActive(false);
         }
 
